@@ -1,0 +1,129 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+using ChatManagerShared;
+using TL;
+using TLSharp = WTelegram;
+
+using Newtonsoft.Json;
+using Serilog;
+using MimeTypes;
+using System.Threading.Tasks;
+
+namespace ObveTra
+{
+    public partial class Program
+    {
+        public static async Task Start()
+        {
+            int step = 0;
+            try
+            {
+                Log.Logger = ChatManagerShared.ChatM.GetSerilogsAgent("Telegram", Account.Name);
+                step = 1;
+                var LoggerFactory = new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger);
+                TLSharp.Helpers.Log = (l, s) => { Debug.WriteLine(s); };
+
+                var ses = ($"{ChatManagerShared.ChatM.PathSessions}Chat{Program.Account.Code}-{Program.Account.Id}.json");
+                var SessionExists = File.Exists(ses);
+                if (!SessionExists)
+                {
+                    try
+                    {
+                        File.WriteAllText($"{ChatManagerShared.ChatM.PathSessions}ChatTelegram-{Program.Account.Id}.json", JsonConvert.SerializeObject(Session));
+                    }
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Error("Error save session to json file, {0}", ex.Message);
+                    }
+                }
+                Outbox = new TelegramOutbox(Account, Account.Min.Value, Account.Max.Value);
+                Outbox.sendMessageBase = sendMessageBase;
+                Inbox = new AxInbox(Account);
+                Inbox.sendMessage = sendMessage;
+                Inbox.rabbitAccountBOT = RabbitAccountBOT;
+                step = 2;
+
+                Serilog.Log.Debug("|=======================|");
+                Serilog.Log.Debug("|     CHAT TELEGRAM     |");
+                Serilog.Log.Debug("|=======================|");
+
+                if (Account.BotActive == 1)
+                {
+                    Serilog.Log.Debug($"Init bot...");
+                    Bot = new ChatManagerShared.Chatbot(Account.BotName, Account.BotEngine, Account.BotEndpoint, Account.BotChannel, Account.BotUsername, Account.BotPassword, Account.BotOptions, Account.Channel);
+                    var Output = await Bot.BotInit();
+                    Bot2 = Bot;
+                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot2.BotProcess);
+                    if (Output.IsError) Log.Error("{0}", Output.ErrMsg); else Log.Debug("{0}", Output.Output);
+                }
+
+                step = 3;
+                _ = Task.Run(() => Login());
+                step = 4;
+                ExitEvent.WaitOne(10000);
+            } catch (Exception ex)
+            {
+                Serilog.Log.Error($"Start step {step}: {ex.Message}");
+            }
+        }
+        public static async void UpdateBot(ChatManagerShared.Account account)
+        {
+            int step = 0;
+            try
+            {
+                Account = account;
+                step = 1;
+                if (Account.BotActive == 1)
+                {
+                    Serilog.Log.Debug($"Init bot...");
+                    Bot = new ChatManagerShared.Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
+                    var Output = await Bot.BotInit();
+                    Bot2 = Bot;
+                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot2.BotProcess);
+                    if (Output.IsError) Serilog.Log.Error("{0}", Output.ErrMsg); else Serilog.Log.Debug("{0}", Output.Output);
+                } else
+                {
+                    Bot = null;
+                    Bot2 = null;
+                    Serilog.Log.Debug("Successfully deactivated bot", account.Name);
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error($"UpdateBot step {step}: {ex.Message}");
+            }
+        }
+        public static async Task<RsApi<TL.Message>> SendMessageMedia(IdPlus To, object content, string OriName = "", MessageSendOptions options = null, long CampaigId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdAlias = "")
+        {
+            int step = 0;
+            var rs = new RsApi<TL.Message>();
+            MessageSendOptions op; bool? sendSeen;
+            try
+            {
+                step = 1;
+                if (options == null) options = new MessageSendOptions(Cfg);
+                step = 2;
+                op = new MessageSendOptions(null) { linkPreview = options.linkPreview,
+                    sendAudioAsVoice = options.sendAudioAsVoice, sendVideoAsGif = options.sendVideoAsGif,
+                    sendMediaAsSticker = options.sendMediaAsSticker, sendMediaAsDocument= options.sendMediaAsDocument,
+                    parseVCards = options.parseVCards, 
+                    caption = String.IsNullOrEmpty(options.caption) ? null : options.caption,
+                    quotedMessageId = String.IsNullOrEmpty(options.quotedMessageId) ? null : options.quotedMessageId, 
+                    mentions = options.mentions, sendSeen = options.sendSeen, 
+                    stickerName = options.stickerName, stickerAuthor = options.stickerAuthor, stickerCategories= options.stickerCategories
+                };
+                step = 3;
+                sendSeen = options.sendSeen == null ? true : options.sendSeen;
+                step = 4;
+                rs = await SendMessageFile(To, (dynamic)content, OriName, op, IdAlias: IdAlias);
+            }
+            catch (Exception x)
+            {
+                Serilog.Log.Error(x, $"SendMessageMedia '{To}' step {step}: {x.Message}");
+            }
+            return rs;
+        }
+    }
+}
