@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Websocket.Client;
-using Serenity.Data;
 
 
 namespace ObveTra
@@ -19,7 +18,7 @@ namespace ObveTra
         {
             int stepMsg = 0;
             dynamic typMsg = null;
-            Program.Cfg = new AppSettings();
+            Program.Cfg ??= new AppSettings();
             try
             {
                 CampaignResult campaignResult;
@@ -38,6 +37,7 @@ namespace ObveTra
                 campaignResult = msg.Detail;
 
                 var kont = msg.Contact;
+                if (msg.Source == "BotpressCloud") kont.Phone = kont.Phone.Split('-')[4];
 
                 stepMsg = 5;
                 List<string> bodyText = new List<string>
@@ -96,8 +96,6 @@ namespace ObveTra
                         {
 
                             var acc = ChatManagerShared.ChatM.Accounts.Where(z => z.AccountId == campaignMsg.PlatAccountId).FirstOrDefault();
-
-                            kont.Phone = kont.Phone.Split('-')[4];
 
                             RsApi<TL.Message> rsmsg = new RsApi<TL.Message>();
 

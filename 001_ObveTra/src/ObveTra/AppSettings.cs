@@ -21,5 +21,14 @@ namespace ObveTra
 
         public bool IsSendVideoAsSticker { get; set; }
         public bool IsSendVideoAsGif { get; set; }
+
+        public int ObsalinPort { get; set; }
+        public string TipeConnect { get; set; }
+        public string TurlRemote { get; set; }
+        public string TurlObsalin { get; set; }
+        public bool IsCryptID { get; set; }
+        public string FolderSess { get; set; }
+        public string SendLogCampaignStatus { get; set; }
+        public string SendMessLog { get; set; }
     }
 }

@@ -15,6 +15,17 @@ namespace ObveTra
         public string? phone { get; set; }
 
         public string? access_hash { get; set; }
+
+        public long Id { get; set; }
+        public string? IdPeer { get; set; }
+        public string? Name { get; set; }
+        public string? Image { get; set; }
+        public string? Img { get; set; }
+        public string? Msg { get; set; }
+        public bool ok { get; set; }
+        public bool IsCrypt { get; set; }
+        public DateTime LastMessDate { get; set; }
+        public string? LastMess { get; set; }
     }
     public class DataChat : NbChat
     {
@@ -57,6 +68,28 @@ namespace ObveTra
 
         public string? Username { get; set; }
         public string? AccessHash { get; set; }
+
+        // the Telegram peer id is the Id; IdAlias names the peer (username, phone or id) when there is no id
+        public long PeerId { get => Id; set => Id = value; }
+        public string? IdAlias { get; set; }
+
+        public IdPlus()
+        {
+        }
+
+        public IdPlus(long Id, string Name, string ExtId, string Email, string Phone, string Username, string AccessHash)
+        {
+            this.Id = Id;
+            this.Name = Name;
+            this.ExtId = ExtId;
+            this.Email = Email;
+            this.Phone = Phone;
+            this.Username = Username;
+            this.AccessHash = AccessHash;
+        }
+
+        // the chat server and the queue name a contact by a string
+        public static implicit operator IdPlus(string to) => new IdPlus { PeerId = long.TryParse(to, out var id) ? id : 0, IdAlias = to };
     }
     
 }

@@ -15,7 +15,7 @@ namespace ObveTra
 
         public async Task<MessageMedia> fromFilePath(String filePath)
         {
-            byte[] bytes = await System.IO.File.ReadAllBytesAsync(filePath);
+            byte[] bytes = System.IO.File.ReadAllBytes(filePath);
             String file = Convert.ToBase64String(bytes);
             MessageMedia messageMedia = new MessageMedia();
             messageMedia.data = file;

@@ -2,19 +2,17 @@ using Websocket.Client;
 using ChatManagerShared;
 using Newtonsoft.Json;
 using ObveTra;
-using ChatManagerShared.ChatM;
 using WTelegram;
 using TL;
 using static ChatManagerShared.ChatM.ChatAgent;
 using System.Runtime.InteropServices;
 using static ChatManagerShared.AxMessage;
 using Microsoft.VisualBasic.FileIO;
-using ChatManagerShared.Product;
 using Newtonsoft.Json.Linq;
-using ChatManagerShared.Whatsapp;
 using System.Net;
 using System.Net.WebSockets;
 using System.Threading;
+using Application = System.Windows.Forms.Application;
 
 namespace ObveTra;
 
@@ -32,10 +30,10 @@ public partial class Program
     public int ToolId;
     public static ChatSessions Session;
     public static TelegramSession TeleSession;
-    public static readonly ManualResetEvent ExitEvent;
+    public static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
 
-    public static List<ListRabbit> ListPsnRbt;
-    public static IDictionary<string, string> LstFiles;
+    public static List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
+    public static IDictionary<string, string> LstFiles = new Dictionary<string, string>();
     public static readonly System.Threading.ManualResetEventSlim _codeReady;
     public static WTelegram.Client _client;
     public static TL.User _user;
@@ -56,7 +54,7 @@ public partial class Program
     public static bool IsTelegramReady;
     public static string RootBrowserFolder;
     public static int CountNewMessage;
-    public static Queue<dynamic> LstSendMessage;
+    public static Queue<dynamic> LstSendMessage = new Queue<dynamic>();
     public static object LastMessage;
 
     public static string User(long id) => Users.TryGetValue(id, out var user) ? $"{user.first_name} {user.last_name} ({((TL.IPeerInfo)user).UserOrChat?.Name})" : $"User {id}";
@@ -209,13 +207,7 @@ public partial class Program
         
     }
 
-    public static async void UpdateBot(Account account)
-    {
-        var result = await AxMessage.UpdateBot(account);
-        Bot = result;
-    }
-
-    public static async Task Start()
+    public static async Task Login()
     {
        
         string s;
@@ -224,7 +216,7 @@ public partial class Program
         Id_User = api_id;
         if (File.Exists("nb.save"))
         {
-            s = await File.ReadAllTextAsync("nb.save");
+            s = File.ReadAllText("nb.save");
             TeleSession = JsonConvert.DeserializeObject<TelegramSession>(s);
         }
         else
@@ -280,14 +272,16 @@ public partial class Program
         LstChats = new List<NbChat>();
         if (_client != null)
         {
-            await Start();
+            _client.Dispose();
+            _client = null;
+            await Login();
         }
         else
         {
             if (Session is not null)
             {
                 string sesPath = $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.session";
-                if (!File.Exists(sesPath))
+                if (!File.Exists(sesPath) && File.Exists("nb.save"))
                 {
                     File.Copy("nb.save", $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.session", true);
                     File.Copy("nb.save", $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.bak", true);
@@ -296,7 +290,7 @@ public partial class Program
             try
             {
                 _client = new WTelegram.Client(config);
-                if (File.Exists("Log/verificationCode.txt")) File.Move("Log/verificationCode.txt", "Log/verificationCode.bak", true);
+                if (File.Exists("Log/verificationCode.txt")) { File.Delete("Log/verificationCode.bak"); File.Move("Log/verificationCode.txt", "Log/verificationCode.bak"); }
 
                 _client.OnUpdate += TeleSession.Client_OnUpdate;
 
@@ -314,6 +308,7 @@ public partial class Program
                     await _client.Account_UpdateProfile(lst[0], jumlah_kata > 1 ? lst[1] : null);
                 }
                 await Program.GetAllDialog();
+                clients[Account.Id] = _client;
                 Program.IsConnected = true;
                 SendLogs("SendStatus-STARTCLIENT");
             }
@@ -329,7 +324,7 @@ public partial class Program
     {
         while (true)
         {
-            if (Random.Shared.NextDouble() < 0.5)
+            if (new Random().NextDouble() < 0.5)
             {
                 return null;
             }
@@ -973,7 +968,7 @@ public partial class Program
         int i = 0;
         List<NbChat> result1 = dialogs.dialogs.Select(x => new NbChat
         {
-            Id = i,
+            Id = i++,
             IdPeer = x.Peer.ID.ToString(),
             Name = AxUtility.StripTags(x.Peer.UserOrChat?.ToString()),
             Image = "./img/gravatar.png",
@@ -1002,7 +997,7 @@ public partial class Program
                 else
                 {
                     contact.IsCrypt = false;
-                    contact.Id = Convert.ToInt32(contact.IdPeer);
+                    contact.Id = Convert.ToInt64(contact.IdPeer);
                 }
                 HelperShared.WriteOnceToLog($"Load dialog {nc.ChatSessionNumber}-{contact.Name}");
 
@@ -1029,7 +1024,7 @@ public partial class Program
         var tmpArr2 = tmpArr[1].Split("/");
         var nameFile = tmpArr2[tmpArr2.Length - 1];
 
-        var file = Path.Combine(RootBrowserFolder, Base + nameFile);
+        var file = Path.Combine(RootBrowserFolder, nameFile);
         if (File.Exists(file)) return file;
         using var downloader = new WebClient();
         downloader.DownloadFile(Url, file);
@@ -1059,7 +1054,7 @@ public partial class Program
 
     public static async Task<RsApi<Message>> sendMessageBase(IdPlus To, dynamic content, string OriName, MessageSendOptions options = null, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string urlPath = "", bool isLocation = false, string IdAlias = null)
     {
-        if (IsStopped) return default;
+        if (IsStopped) return new RsApi<Message> { IsSent = false };
 
         var contact_object = default(Debugger);
 
@@ -1075,7 +1070,7 @@ public partial class Program
         dynamic result;
         try
         {
-            result = await _client.SendMessageAsync(To, content, OriName);
+            result = await _client.SendMessageAsync(To, content, OriName, options);
         }
         catch (Exception Ex)
         {
@@ -1148,7 +1143,7 @@ public partial class Program
             {
                 filename = msg.id + "-file.jpg";
 
-                await using (var fileStream = File.Create($"{RootBrowserFolder}/{filename}"))
+                using (var fileStream = File.Create($"{RootBrowserFolder}/{filename}"))
                 {
                    var doc = await _client.DownloadFileAsync((MessageMediaDocument)msg.media, fileStream);
                 }
@@ -1293,7 +1288,7 @@ public partial class Program
                     {"idmsg",msg.id },
 
                 };
-        if (!isLoc)
+        if (!isLoc && m != null)
         {
             var response = AxMessage.SaveChatFromChatBOTV2(account, new NbContact
             {

@@ -11,15 +11,10 @@ using TL;
 using WTelegram;
 
 using Serilog;
-using Microsoft.Extensions.Configuration;
 
 using Serilog.Events;
 using RestSharp;
 using ChatManagerShared;
-using Serenity;
-using Serenity.Data;
-using ObsalinSystem.DbFiles;
-using Serenity.Services;
 using Newtonsoft.Json.Linq;
 
 namespace ObveTra
@@ -35,7 +30,7 @@ namespace ObveTra
 
              if(tipe == "image")
              {
-                 await SendMessageMedia(new IdPlus() { Id = long.Parse(to) }, media, caption, null, campaignId, campaignResultId, long.Parse(accountId));
+                 await SendMessageMedia(new IdPlus() { Id = long.Parse(to) }, media, caption, null, campaignId, campaignResultId, long.Parse(accountId), urlPath: media);
              }
         }
         static async Task<RsApi<TL.Message>> SendMessageMedia(IdPlus To, object content, string OriName, MessageSendOptions options, long CampaignId, long CampaignResultId, long SenderAccountId, string urlPath = "", bool isLocation = false, string IdAlias = "")
@@ -44,7 +39,7 @@ namespace ObveTra
             {
 
                  var basePath = System.AppDomain.CurrentDomain.BaseDirectory;
-                 basePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, @"..\..\..\"));
+                 basePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, @"../../../"));
                  var path = basePath + "/Files/" + urlPath;
 
                 WTelegram.Client client = clients[SenderAccountId];
@@ -99,7 +94,7 @@ namespace ObveTra
                 switch (messageMedia0)
                 {
                     case UpdateShortChatMessage ushrt:
-                        foreach (var msg in msgs.messages)
+                        foreach (var msg in (await client.Messages_GetAllDialogs()).messages)
                         {
                             Console.WriteLine($"{msg.ID}: {msg.Peer.ID},{To.Id},{msg.Date},{msg}");
                             if (msg.Peer.ID == To.Id && msg.ID == ushrt.id)
@@ -110,7 +105,7 @@ namespace ObveTra
                         }
                         break;
                     case UpdateShortSentMessage ushm:
-                        foreach (var msg in msgs.messages)
+                        foreach (var msg in (await client.Messages_GetAllDialogs()).messages)
                         {
                             Console.WriteLine($"{msg.ID}: {msg.Peer.ID},{To.Id},{msg.Date},{msg}");
                             if (msg.Peer.ID == To.Id && msg.ID == ushm.id)

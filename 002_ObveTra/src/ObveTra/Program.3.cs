@@ -1,11 +1,9 @@
-using System.Threading.Channels;
 using ChatManagerShared;
 using WTelegram;
 using RestSharp;
 using TL;
 using MessageMedia = TL.MessageMedia;
 using User = ChatManagerShared.ChatM.User;
-using Microsoft.CodeAnalysis.CSharp;
 using Newtonsoft.Json;
 using QuoteProperty = ChatManagerShared.ChatM.QuoteProperty;
 using Serilog;

@@ -8,7 +8,6 @@ using TLSharp = WTelegram;
 
 using Newtonsoft.Json;
 using Serilog;
-using MimeTypes;
 using System.Threading.Tasks;
 
 namespace ObveTra
@@ -61,6 +60,12 @@ namespace ObveTra
 
                 step = 3;
                 _ = Task.Run(() => Login());
+                _ = Task.Run(() => StartWebsocketAgent(0));
+                if (!SendTimer.Enabled)
+                {
+                    SendTimer.Elapsed += OnTimerSendMessage;
+                    SendTimer.Start();
+                }
                 step = 4;
                 ExitEvent.WaitOne(10000);
             } catch (Exception ex)
@@ -94,36 +99,6 @@ namespace ObveTra
             {
                 Serilog.Log.Error($"UpdateBot step {step}: {ex.Message}");
             }
-        }
-        public static async Task<RsApi<TL.Message>> SendMessageMedia(IdPlus To, object content, string OriName = "", MessageSendOptions options = null, long CampaigId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdAlias = "")
-        {
-            int step = 0;
-            var rs = new RsApi<TL.Message>();
-            MessageSendOptions op; bool? sendSeen;
-            try
-            {
-                step = 1;
-                if (options == null) options = new MessageSendOptions(Cfg);
-                step = 2;
-                op = new MessageSendOptions(null) { linkPreview = options.linkPreview,
-                    sendAudioAsVoice = options.sendAudioAsVoice, sendVideoAsGif = options.sendVideoAsGif,
-                    sendMediaAsSticker = options.sendMediaAsSticker, sendMediaAsDocument= options.sendMediaAsDocument,
-                    parseVCards = options.parseVCards, 
-                    caption = String.IsNullOrEmpty(options.caption) ? null : options.caption,
-                    quotedMessageId = String.IsNullOrEmpty(options.quotedMessageId) ? null : options.quotedMessageId, 
-                    mentions = options.mentions, sendSeen = options.sendSeen, 
-                    stickerName = options.stickerName, stickerAuthor = options.stickerAuthor, stickerCategories= options.stickerCategories
-                };
-                step = 3;
-                sendSeen = options.sendSeen == null ? true : options.sendSeen;
-                step = 4;
-                rs = await SendMessageFile(To, (dynamic)content, OriName, op, IdAlias: IdAlias);
-            }
-            catch (Exception x)
-            {
-                Serilog.Log.Error(x, $"SendMessageMedia '{To}' step {step}: {x.Message}");
-            }
-            return rs;
         }
     }
 }

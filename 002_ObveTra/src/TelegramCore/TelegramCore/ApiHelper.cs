@@ -3,7 +3,6 @@ using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Runtime.Loader;
 using System.Threading.Tasks;
 using ChatManagerShared;
 using Serilog;

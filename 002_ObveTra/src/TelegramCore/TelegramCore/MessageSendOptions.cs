@@ -34,6 +34,8 @@ namespace ObveTra
 
         public bool? sendVideoAsSticker { get; set; } = null;
 
+        public long MessageId { get; set; }
+
         public MessageSendOptions(AppSettings x = null)
         {
             if (x != null)
