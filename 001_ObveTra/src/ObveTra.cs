@@ -81,7 +81,7 @@ namespace ObveTra
         public void SaveOutboxToSessionFile()
         {
             lock (queue)
-                System.IO.File.WriteAllText($"{ChatM.PathSessions}Outbox{account.Code}-{account.Id}.json", JsonSerializer.Serialize(queue));
+                System.IO.File.WriteAllText($"{ChatM.PathSessions}Outbox{account.Code}-{account.Id}.json", Newtonsoft.Json.JsonConvert.SerializeObject(queue));
         }
 
         // The wait before the next item, in seconds: the idle, fast (urgent items) or normal interval, kept within the account's min and max.
