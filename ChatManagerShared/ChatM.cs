@@ -41,7 +41,7 @@ namespace ChatManagerShared
         public static ILogger GetSerilogsAgent(string tool, string name) =>
             new LoggerConfiguration().MinimumLevel.Debug()
                 .WriteTo.Console()
-                .WriteTo.File($"Log/{tool}-{name}.log")
+                .WriteTo.File($"Log/{tool}-{name}.log", shared: true)
                 .CreateLogger();
     }
 

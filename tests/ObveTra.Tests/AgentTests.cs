@@ -26,8 +26,9 @@ namespace ObveTra.Tests
         {
             Program.Session = null;
             Program.Account.UserName = "agent2";
+            var signedIn = Program._client;
             var login = Task.Run(Program.Login);
-            SignIn("", Program._client);
+            SignIn("", signedIn);
             await login;
             Assert.False(File.Exists("Session/agent2.session"));
 
