@@ -50,6 +50,7 @@ namespace ChatManagerShared
         public const string URLROOT = "http://127.0.0.1:5080";
         public static string URLCHATSERVERREMOTE = "ws://127.0.0.1:5080";
         public static string ClientId;
+        public static string EncryptIdKey; // the key of the encrypted session ids, from the settings
         public static string Tujuan;
         public static string Cpt;
         public static List<ObsalinAgent> listAgents = new List<ObsalinAgent>();
@@ -63,7 +64,7 @@ namespace ChatManagerShared
         }
 
         public static string GetEncryptId(ChatSessions session) =>
-            session.ChatSessionId == 0 ? "" : HashHMACHex($"{session.ChatSessionId}", nameof(ChatSessions));
+            session.ChatSessionId == 0 ? "" : HashHMACHex($"{session.ChatSessionId}", EncryptIdKey);
 
         public static void SendMessageToBot(string text) => Log.Information("[bot] {Text}", text);
 

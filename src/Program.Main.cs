@@ -33,6 +33,7 @@ namespace ObveTra
             ChatM.Accounts = new List<Account> { Account };
             HelperShared.URLCHATSERVERREMOTE = (string)settings["ChatServer"];
             HelperShared.ClientId = Account.UserName;
+            HelperShared.EncryptIdKey = (string)settings["EncryptIdKey"];
             WTelegram.Client.DataFile = (string)settings["TelegramData"];
             foreach (var folder in new[] { "Log", Cfg.FolderSess, RootBrowserFolder, ChatM.PathSessions }) Directory.CreateDirectory(folder);
         }
@@ -44,12 +45,17 @@ namespace ObveTra
             if (clientAgent?.IsRunning == true) clientAgent.Send(text);
         }
 
-        // the verification code Telegram sent, which the user writes to Log/verificationCode.txt
+        // the verification code Telegram sent, which the user writes to Log/verificationCode.txt; each file answers one prompt
         public static string OnUserAuthHandler(string what)
         {
             SendLogs($"Waiting for the {what} in Log/verificationCode.txt");
             for (var until = DateTime.Now.AddMinutes(5); DateTime.Now < until; Thread.Sleep(500))
-                if (File.Exists("Log/verificationCode.txt")) return File.ReadAllText("Log/verificationCode.txt").Trim();
+                if (File.Exists("Log/verificationCode.txt"))
+                {
+                    var code = File.ReadAllText("Log/verificationCode.txt").Trim();
+                    File.Delete("Log/verificationCode.txt");
+                    return code;
+                }
             return "";
         }
 

@@ -169,6 +169,11 @@ namespace ObveTra
                                         mediaType = null;
                                         RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         rsmsg = rsdt;
+                                        if (!rsmsg.IsError)
+                                        {
+                                            string txtMsgSrc = "inbox";
+                                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
+                                        }
                                         sendOptions = null;
                                         mediaItem = null;
                                     }
@@ -241,6 +246,11 @@ namespace ObveTra
                                         mediaType = null;
                                         RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         rsmsg = rsdt;
+                                        if (!rsmsg.IsError)
+                                        {
+                                            string txtMsgSrc = "inbox";
+                                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
+                                        }
                                         sendOptions = null;
                                         mediaItem = null;
                                     }
@@ -313,6 +323,11 @@ namespace ObveTra
                                         mediaType = null;
                                         RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         rsmsg = rsdt;
+                                        if (!rsmsg.IsError)
+                                        {
+                                            string txtMsgSrc = "inbox";
+                                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
+                                        }
                                         sendOptions = null;
                                         mediaItem = null;
                                     }
@@ -386,6 +401,11 @@ namespace ObveTra
                                         mediaType = null;
                                         RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, mediaTitle, sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         rsmsg = rsdt;
+                                        if (!rsmsg.IsError)
+                                        {
+                                            string txtMsgSrc = "inbox";
+                                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
+                                        }
                                         sendOptions = null;
                                         mediaItem = null;
                                     }
@@ -488,6 +508,11 @@ namespace ObveTra
                                         mediaType = null;
                                         RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         rsmsg = rsdt;
+                                        if (!rsmsg.IsError)
+                                        {
+                                            string txtMsgSrc = "inbox";
+                                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
+                                        }
                                         sendOptions = null;
                                         mediaItem = null;
                                     }

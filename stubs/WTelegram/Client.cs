@@ -158,7 +158,9 @@ public class Client : IDisposable
             CheckUser(user);
             var file = (media as InputMediaUploadedPhoto)?.file as InputFile ?? throw Error(400, "MEDIA_EMPTY");
             var stored = new MediaRecord { file_name = file.Name, mime_type = Mime(file.Name), data = Convert.ToBase64String(file.bytes) };
-            return new UpdateShortSentMessage { id = Append(d, user.id, message ?? "", stored).id };
+            // as with Telegram, a sent media comes back as an Updates container holding the new message
+            var sent = d.ToMessage(Append(d, user.id, message ?? "", stored));
+            return new Updates { updates = new Update[] { new UpdateNewMessage { message = sent } }, users = d.Users(), chats = d.Chats() };
         }, save: true));
 
     public Task<string> DownloadFileAsync(MessageMediaDocument media, Stream outputStream) =>

@@ -14,7 +14,7 @@ internal class ChatRecord : Record { public long id; public string title; public
 internal class MediaRecord : Record { public string file_name, mime_type, data; public bool as_document, sticker, voice, gif; }
 internal class MessageRecord : Record
 {
-    public int id; public long peer; public bool @out; public DateTime date;
+    public int id; public long peer, from; public bool @out; public DateTime date;
     public string message; public bool delivered; public MediaRecord media;
 }
 
@@ -85,7 +85,7 @@ internal class Data : Record
 
     public TL.Message ToMessage(MessageRecord m) => new()
     {
-        id = m.id, peer_id = ToPeer(m.peer), date = m.date, message = m.message, @out = m.@out,
+        id = m.id, peer_id = ToPeer(m.peer), from_id = m.from == 0 ? null : ToPeer(m.from), date = m.date, message = m.message, @out = m.@out,
         media = m.media == null ? null : new TL.MessageMediaDocument
         {
             document = new TL.Document

@@ -72,7 +72,7 @@ public abstract class MessageBase
 public class Message : MessageBase
 {
     public int id;
-    public Peer peer_id;
+    public Peer peer_id, from_id;
     public DateTime date;
     public string message;
     public MessageMedia media;
@@ -145,7 +145,14 @@ public class InputMediaUploadedPhoto : InputMedia { public InputFileBase file; }
 
 public abstract class UpdatesBase { }
 public class UpdateShortSentMessage : UpdatesBase { public int id; }
-public class UpdateShortChatMessage : UpdatesBase { public int id; }
+public class UpdateShortMessage : UpdatesBase { public int id; public long user_id; public string message; public DateTime date; }
+public class UpdateShortChatMessage : UpdatesBase { public int id; public long from_id, chat_id; public string message; public DateTime date; }
+public class UpdatesCombined : UpdatesBase
+{
+    public Update[] updates;
+    public Dictionary<long, User> users;
+    public Dictionary<long, ChatBase> chats;
+}
 public class Updates : UpdatesBase
 {
     public Update[] updates;

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using ChatManagerShared;
+using Newtonsoft.Json;
 using Xunit;
 using static ObveTra.Tests.AgentFixture;
 
@@ -32,9 +33,33 @@ namespace ObveTra.Tests
             await login;
             Assert.False(File.Exists("Session/agent2.session"));
 
+            // each code file answers one prompt: a second prompt waits for a new one
+            File.WriteAllText("Log/verificationCode.txt", "111");
+            Assert.Equal("111", Program.OnUserAuthHandler("verification_code"));
+            var second = Task.Run(() => Program.OnUserAuthHandler("verification_code"));
+            Thread.Sleep(1000);
+            File.WriteAllText("Log/verificationCode.txt", "222");
+            Assert.Equal("222", await second);
+
             Program.Account.UserName = "agent1";
             await Program.Login();
             Assert.Same(Program._client, Program.clients[1]);
+
+            // a session kept in nb.save becomes the file of a new chat session, which then needs no code
+            File.WriteAllText("nb.save", JsonConvert.SerializeObject(new TelegramSession { sessionData = File.ReadAllBytes("Session/agent1.session") }));
+            Program.Session = new ChatSessions { ChatSessionId = 8 };
+            try
+            {
+                var resumed = Task.Run(Program.Login);
+                WaitUntil(() => resumed.IsCompleted);
+                Assert.Same(Program._client, Program.clients[1]);
+                Assert.Equal(File.ReadAllText("Session/agent1.session"), File.ReadAllText("Sessions/NbSes.8.session"));
+            }
+            finally
+            {
+                File.Delete("nb.save");
+                Program.Session = null;
+            }
         }
 
         [Fact]
@@ -47,7 +72,7 @@ namespace ObveTra.Tests
         }
 
         [Fact]
-        public void AnIncomingFileIsSavedToTheBrowserFolder()
+        public async Task AnIncomingFileIsSavedToTheBrowserFolder()
         {
             var data = Data();
             var id = data["messages"].Max(m => (int)m["id"]) + 1;
@@ -61,6 +86,21 @@ namespace ObveTra.Tests
             Assert.Equal("isi dokumen", File.ReadAllText($"Browser/{id}-file.jpg"));
             Assert.Equal($"./Browser/{id}-file.jpg", HelperShared.Tujuan);
             Assert.Equal("Budi", Program.Users[Budi].first_name);
+
+            Assert.Equal("none", await Program.ProcessFile(new TL.Message { id = 900, media = new MessageMediaPhoto() }));
+            Assert.False(File.Exists("Browser/900-file.jpg"));
+
+            // short and combined containers reach the handlers too
+            await Program.TeleSession.Client_OnUpdate(new TL.UpdateShortMessage { id = 901, user_id = Budi, message = "Halo singkat" });
+            var dewi = new TL.User { id = 5200000007, first_name = "Dewi" };
+            await Program.TeleSession.Client_OnUpdate(new TL.UpdatesCombined { updates = new TL.Update[0], users = new Dictionary<long, TL.User> { [dewi.id] = dewi }, chats = new Dictionary<long, TL.ChatBase>() });
+            Assert.Same(dewi, Program.Users[dewi.id]);
+            using (var log = new StreamReader(new FileStream("Log/Telegram-agent1.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains("New message 901 from", log.ReadToEnd());
+        }
+
+        class MessageMediaPhoto : TL.MessageMedia
+        {
         }
 
         [Fact]
@@ -92,6 +132,7 @@ namespace ObveTra.Tests
             Program.Account.BotActive = 0;
             Program.UpdateBot(Program.Account);
             WaitUntil(() => Program.Bot == null);
+            Assert.Null(Program.Inbox.botProcess);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace ObveTra.Tests
         {
             await Program.GetContactGroup();
             Assert.Equal(new[] { "Budi", "Andi" }, HelperShared.CrmLeadPlus.Select(c => c.FirstName));
+            Assert.Equal("+6281300000002", HelperShared.CrmLeadPlus[0].Phone);
             Assert.All(HelperShared.CrmLeadPlus, c => Assert.Equal("Grab API", c.GroupLabel));
         }
 

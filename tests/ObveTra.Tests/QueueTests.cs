@@ -61,6 +61,7 @@ namespace ObveTra.Tests
             var media = LastTo(Budi)["media"];
             Assert.Equal(type == "file" ? "Judul.csv" : name, (string)media["file_name"]);
             if (flag != null) Assert.True((bool)media[flag]);
+            WaitUntil(() => Listed("api/chat").Any(r => (long)r["Id"] == (long)LastTo(Budi)["id"]));
         }
 
         [Fact]

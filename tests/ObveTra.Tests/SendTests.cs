@@ -18,7 +18,7 @@ namespace ObveTra.Tests
             Assert.Equal("gambar.png", (string)LastTo(Budi)["media"]["file_name"]);
 
             File.WriteAllText("laporan.txt", "isi laporan");
-            await Program.sendMessage("1", "budi", null, "laporan.txt", "file", "laporan.txt", 0, 0);
+            await Program.sendMessage("1", "budi", "laporan.txt", "Laporan bulanan", "file", "laporan.txt", 0, 0);
             Assert.Equal(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("isi laporan")), (string)LastTo(Budi)["media"]["data"]);
 
             await Program.sendMessage("1", $"{Budi}", "-6.2,106.8", null, "location", null, 0, 0);
@@ -46,6 +46,7 @@ namespace ObveTra.Tests
             Directory.Delete(files, true);
             var sent = LastTo(Budi);
             Assert.Equal("kirim.jpg", (string)sent["media"]["file_name"]);
+            Assert.Equal("keterangan", (string)sent["message"]);
             WaitUntil(() => AgentTexts().Any(t => t.Contains($"\"msgId\":{sent["id"]},\"CampaignId\":41,\"IsSent\":true")));
         }
 

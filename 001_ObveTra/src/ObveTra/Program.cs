@@ -281,10 +281,10 @@ public partial class Program
             if (Session is not null)
             {
                 string sesPath = $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.session";
-                if (!File.Exists(sesPath) && File.Exists("nb.save"))
+                if (!File.Exists(sesPath) && TeleSession.sessionData != null)
                 {
-                    File.Copy("nb.save", $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.session", true);
-                    File.Copy("nb.save", $"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.bak", true);
+                    File.WriteAllBytes($"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.session", TeleSession.sessionData);
+                    File.WriteAllBytes($"{Program.Cfg.FolderSess}/NbSes.{EncryptId}.bak", TeleSession.sessionData);
                 }
             }
             try
@@ -385,7 +385,7 @@ public partial class Program
                 dynamic x = new
                 {
                     ToId = to,       
-                    media = caption,
+                    media = media,
                     OriName = filename,
                     options = new MessageSendOptions
                     {
@@ -937,7 +937,7 @@ public partial class Program
             {
                 if (!string.IsNullOrEmpty(contact.phone))
                 {
-                    string phoneNumber = "+" + contact.phone.Substring(1);
+                    string phoneNumber = "+" + contact.phone.TrimStart('+');
                     CrmLeadPlus crmLead = new CrmLeadPlus
                     {
                         FirstName = contact.first_name,
@@ -1139,7 +1139,7 @@ public partial class Program
 
         if (type != null)
         {
-            if (type.Contains("MessageMedia"))
+            if (type.Contains("MessageMediaDocument"))
             {
                 filename = msg.id + "-file.jpg";
 

@@ -88,7 +88,7 @@ namespace ObveTra
                  var inputFile = await client.UploadFileAsync(path);
                  Console.WriteLine($"Uploaded as '{inputFile.Name}'");
 
-                var messageMedia0 = await client.Messages_SendMedia(new InputPeerUser(To.Id, readHashUser), new InputMediaUploadedPhoto { file = inputFile }, "", WTelegram.Helpers.RandomLong());
+                var messageMedia0 = await client.Messages_SendMedia(new InputPeerUser(To.Id, readHashUser), new InputMediaUploadedPhoto { file = inputFile }, OriName ?? "", WTelegram.Helpers.RandomLong());
 
                 RsApi<TL.Message> joApi = null;
                 switch (messageMedia0)
@@ -117,6 +117,8 @@ namespace ObveTra
                         break;
                     case Updates ups:
                         Console.WriteLine($"  {ups.updates.Length} updates  ");
+                        foreach (var up in ups.updates)
+                            if (up is UpdateNewMessage unm) joApi = RsApi<Message>.Data(unm.message as TL.Message);
                         break;
                 }
                 return await websocketReply(SenderAccountId, joApi.ReData.id, CampaignId);

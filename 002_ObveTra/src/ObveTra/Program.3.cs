@@ -43,7 +43,7 @@ namespace ObveTra
 
                 if (content is MessageMedia || content is MessageMediaShared)
                 {
-                    rs = await SendMessageMedia(To, urlPath, OriName, options2, 0, 0, 0, IdAlias);
+                    rs = await SendMessageMedia(To, content, OriName, options2, 0, 0, Account.Id, IdAlias);
                 }
                 else if (isLocation)
                 {
@@ -55,7 +55,7 @@ namespace ObveTra
                 }
                 if (CampaignId != 0 && CampaignResultId != 0)
                 {
-                    await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, Account.Id, "Sent", "");
+                    await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, Account.Id, rs.ErrMessage == null ? "Sent" : "Failed", rs.ErrMessage ?? "");
                 }
             }
             catch (Exception ex)

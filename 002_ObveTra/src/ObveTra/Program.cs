@@ -92,6 +92,7 @@ namespace ObveTra
                 {
                     Bot = null;
                     Bot2 = null;
+                    Inbox.botProcess = null;
                     Serilog.Log.Debug("Successfully deactivated bot", account.Name);
                 }
             }
