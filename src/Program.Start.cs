@@ -4,7 +4,6 @@ using System.IO;
 
 using ChatManagerShared;
 using TL;
-using TLSharp = WTelegram;
 
 using Newtonsoft.Json;
 using Serilog;
@@ -22,7 +21,7 @@ namespace ObveTra
                 Log.Logger = ChatManagerShared.ChatM.GetSerilogsAgent("Telegram", Account.Name);
                 step = 1;
                 var LoggerFactory = new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger);
-                TLSharp.Helpers.Log = (l, s) => { Debug.WriteLine(s); };
+                WTelegram.Helpers.Log = (l, s) => { Debug.WriteLine(s); };
 
                 var ses = ($"{ChatManagerShared.ChatM.PathSessions}Chat{Program.Account.Code}-{Program.Account.Id}.json");
                 var SessionExists = File.Exists(ses);
