@@ -52,8 +52,7 @@ namespace ObveTra
                     Serilog.Log.Debug($"Init bot...");
                     Bot = new ChatManagerShared.Chatbot(Account.BotName, Account.BotEngine, Account.BotEndpoint, Account.BotChannel, Account.BotUsername, Account.BotPassword, Account.BotOptions, Account.Channel);
                     var Output = await Bot.BotInit();
-                    Bot2 = Bot;
-                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot2.BotProcess);
+                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot.BotProcess);
                     if (Output.IsError) Log.Error("{0}", Output.ErrMsg); else Log.Debug("{0}", Output.Output);
                 }
 
@@ -84,13 +83,11 @@ namespace ObveTra
                     Serilog.Log.Debug($"Init bot...");
                     Bot = new ChatManagerShared.Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
                     var Output = await Bot.BotInit();
-                    Bot2 = Bot;
-                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot2.BotProcess);
+                    Inbox.botProcess = new ChatManagerShared.AxInbox.BotProcess(Bot.BotProcess);
                     if (Output.IsError) Serilog.Log.Error("{0}", Output.ErrMsg); else Serilog.Log.Debug("{0}", Output.Output);
                 } else
                 {
                     Bot = null;
-                    Bot2 = null;
                     Inbox.botProcess = null;
                     Serilog.Log.Debug("Successfully deactivated bot", account.Name);
                 }

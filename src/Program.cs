@@ -23,7 +23,6 @@ public partial class Program
     public static ChatManagerShared.Account Account;
     public static TelegramOutbox Outbox;
     public static Chatbot Bot;
-    public static Chatbot Bot2;
     public static AxInbox Inbox;
     public static TaskCompletionSource<string> tcs;
     public static bool isVerif;
