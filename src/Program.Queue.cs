@@ -17,19 +17,10 @@ namespace ObveTra
         public async static Task OnTimerAntrian(RabbitMsg msg)
         {
             int stepMsg = 0;
-            dynamic typMsg = null;
             Program.Cfg ??= new AppSettings();
             try
             {
                 CampaignResult campaignResult;
-
-                stepMsg = 1;
-
-                var rslst = new List<RabbitMsg>();
-
-                stepMsg = 2;
-                typMsg = msg;
-                var campaignMsg = msg;
 
                 stepMsg = 3;
 
@@ -53,7 +44,6 @@ namespace ObveTra
 
                 stepMsg = 6;
 
-                List<string> fileCaption = new List<string>();
                 List<string> arrayFile = new List<string>();
 
                 if (!string.IsNullOrEmpty(campaign.Attachment))
@@ -69,7 +59,7 @@ namespace ObveTra
                             Name = file.OriginalName
                         });
 
-                        arrayFile.Add(file.OriginalName is not null || file.OriginalName != "" ? "[-|<=telegram=>|-]" : "[-|<=telegram=>|-]");
+                        arrayFile.Add("[-|<=telegram=>|-]");
                     }
                 }
 
@@ -83,19 +73,19 @@ namespace ObveTra
 
                     Program.Outbox.AddMessage(kontak, bodyText, attchFile, false, campaign.Id, campaignResult.Id, campaignResult.ProcessBy);
 
-                    Program.RabbitAccountCRM(telegramId.Id.ToString(), campaignMsg, Program.Account, campaign.Id, null, txtMsgSrc);
+                    Program.RabbitAccountCRM(telegramId.Id.ToString(), msg, Program.Account, campaign.Id, null, txtMsgSrc);
 
                 }
-                else if (campaignMsg.Source == "BotpressCloud")
+                else if (msg.Source == "BotpressCloud")
                 {
-                    var payLoadData = JsonConvert.DeserializeObject<ChatManagerShared.ChatM.BotCloudWebhook>(campaignMsg.Data.Body);
+                    var payLoadData = JsonConvert.DeserializeObject<ChatManagerShared.ChatM.BotCloudWebhook>(msg.Data.Body);
 
                     if (payLoadData is not null)
                     {
                         if (payLoadData.payload is not null)
                         {
 
-                            var acc = ChatManagerShared.ChatM.Accounts.Where(z => z.AccountId == campaignMsg.PlatAccountId).FirstOrDefault();
+                            var acc = ChatManagerShared.ChatM.Accounts.Where(z => z.AccountId == msg.PlatAccountId).FirstOrDefault();
 
                             RsApi<TL.Message> rsmsg = new RsApi<TL.Message>();
 
@@ -105,10 +95,9 @@ namespace ObveTra
                                     if (payLoadData.payload.imageUrl != null)
                                     {
                                         MessageSendOptions sendOptions = new MessageSendOptions();
-                                        MessageMedia mediaItem = new MessageMedia();
                                         string mediaUrl = payLoadData.payload.imageUrl.ToString();
                                         string? mediaType;
-                                        mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
+                                        MessageMedia mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
                                         stepMsg = 19;
                                         mediaType = mediaItem.mimetype.Split("/")[0];
                                         switch (mediaType)
@@ -166,26 +155,21 @@ namespace ObveTra
                                                 }
                                                 break;
                                         }
-                                        mediaType = null;
-                                        RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
-                                        rsmsg = rsdt;
+                                        rsmsg = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         if (!rsmsg.IsError)
                                         {
                                             string txtMsgSrc = "inbox";
                                             Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
                                         }
-                                        sendOptions = null;
-                                        mediaItem = null;
                                     }
                                     break;
                                 case "audio":
                                     if (payLoadData.payload.audioUrl != null)
                                     {
                                         MessageSendOptions sendOptions = new MessageSendOptions();
-                                        MessageMedia mediaItem = new MessageMedia();
                                         string mediaUrl = payLoadData.payload.audioUrl.ToString();
                                         string? mediaType;
-                                        mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
+                                        MessageMedia mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
                                         stepMsg = 19;
                                         mediaType = mediaItem.mimetype.Split("/")[0];
                                         switch (mediaType)
@@ -243,26 +227,21 @@ namespace ObveTra
                                                 }
                                                 break;
                                         }
-                                        mediaType = null;
-                                        RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
-                                        rsmsg = rsdt;
+                                        rsmsg = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         if (!rsmsg.IsError)
                                         {
                                             string txtMsgSrc = "inbox";
                                             Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
                                         }
-                                        sendOptions = null;
-                                        mediaItem = null;
                                     }
                                     break;
                                 case "video":
                                     if (payLoadData.payload.videoUrl != null)
                                     {
                                         MessageSendOptions sendOptions = new MessageSendOptions();
-                                        MessageMedia mediaItem = new MessageMedia();
                                         string mediaUrl = payLoadData.payload.videoUrl.ToString();
                                         string? mediaType;
-                                        mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
+                                        MessageMedia mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
                                         stepMsg = 19;
                                         mediaType = mediaItem.mimetype.Split("/")[0];
                                         switch (mediaType)
@@ -320,27 +299,22 @@ namespace ObveTra
                                                 }
                                                 break;
                                         }
-                                        mediaType = null;
-                                        RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
-                                        rsmsg = rsdt;
+                                        rsmsg = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         if (!rsmsg.IsError)
                                         {
                                             string txtMsgSrc = "inbox";
                                             Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
                                         }
-                                        sendOptions = null;
-                                        mediaItem = null;
                                     }
                                     break;
                                 case "file":
                                     if (payLoadData.payload.fileUrl != null && payLoadData.payload.title != null)
                                     {
                                         MessageSendOptions sendOptions = new MessageSendOptions();
-                                        MessageMedia mediaItem = new MessageMedia();
                                         string mediaUrl = payLoadData.payload.fileUrl.ToString();
                                         string mediaTitle = payLoadData.payload.title.ToString();
                                         string? mediaType;
-                                        mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
+                                        MessageMedia mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
                                         stepMsg = 19;
                                         mediaType = mediaItem.mimetype.Split("/")[0];
                                         switch (mediaType)
@@ -398,16 +372,12 @@ namespace ObveTra
                                                 }
                                                 break;
                                         }
-                                        mediaType = null;
-                                        RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, mediaTitle, sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
-                                        rsmsg = rsdt;
+                                        rsmsg = await sendMessageBase(telegramId, mediaItem, mediaTitle, sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         if (!rsmsg.IsError)
                                         {
                                             string txtMsgSrc = "inbox";
                                             Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
                                         }
-                                        sendOptions = null;
-                                        mediaItem = null;
                                     }
                                     break;
                                 case "carousel":
@@ -423,9 +393,7 @@ namespace ObveTra
 
                                         if (bodyTxt != "")
                                         {
-                                            RsApi<TL.Message> sdrt = await sendMessageBase(telegramId, acc.BotName + ": " + "\n" + bodyTxt, null, null, 0, 0, campaignResult.ProcessBy);
-
-                                            rsmsg = sdrt;
+                                            rsmsg = await sendMessageBase(telegramId, acc.BotName + ": " + "\n" + bodyTxt, null, null, 0, 0, campaignResult.ProcessBy);
 
                                         }
 
@@ -444,10 +412,9 @@ namespace ObveTra
                                     if (payLoadData.payload.imageUrl != null)
                                     {
                                         MessageSendOptions sendOptions = new MessageSendOptions();
-                                        MessageMedia mediaItem = new MessageMedia();
                                         string mediaUrl = payLoadData.payload.imageUrl.ToString();
                                         string? mediaType;
-                                        mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
+                                        MessageMedia mediaItem = await new MessageMedia().fromUrl(mediaUrl, null, "");
                                         stepMsg = 19;
                                         mediaType = mediaItem.mimetype.Split("/")[0];
                                         switch (mediaType)
@@ -505,16 +472,12 @@ namespace ObveTra
                                                 }
                                                 break;
                                         }
-                                        mediaType = null;
-                                        RsApi<TL.Message> rsdt = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
-                                        rsmsg = rsdt;
+                                        rsmsg = await sendMessageBase(telegramId, mediaItem, "", sendOptions, 0, 0, msg.Detail.ProcessBy, mediaUrl);
                                         if (!rsmsg.IsError)
                                         {
                                             string txtMsgSrc = "inbox";
                                             Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, 0, rsmsg, txtMsgSrc);
                                         }
-                                        sendOptions = null;
-                                        mediaItem = null;
                                     }
                                     break;
                                 case "location":
@@ -523,9 +486,7 @@ namespace ObveTra
                                         string url = "https://maps.google.com/maps?q={0},{1}&z=20";
                                         string bodyTxt = string.Format(url, payLoadData.payload.latitude.ToString(), payLoadData.payload.longitude.ToString());
 
-                                        RsApi<TL.Message> sdrt = await sendMessageBase(telegramId, acc.BotName + ": " + bodyTxt, null, null, 0, 0, campaignResult.ProcessBy);
-
-                                        rsmsg = sdrt;
+                                        rsmsg = await sendMessageBase(telegramId, acc.BotName + ": " + bodyTxt, null, null, 0, 0, campaignResult.ProcessBy);
 
                                         if (!rsmsg.IsError)
                                         {
@@ -617,22 +578,21 @@ namespace ObveTra
                             }
                         }
                     }
-                    payLoadData = null;
                 }
                 else
                 {
                     stepMsg = 12;
                     if (campaignResult.Body != "")
-                        Program.ListPsnRbt.Add(new ListRabbit { IdTo = msg.ToId, IdFrom = msg.Detail.ProcessBy.ToString(), IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note, IdPesan = campaign.Id, Pesan = campaignResult.Body == "" ? arrayFile.FirstOrDefault() : campaignResult.Body, dariCRM = msg.Source == "OutboxCRM" ? true : false });
+                        Program.ListPsnRbt.Add(new ListRabbit { IdTo = msg.ToId, IdFrom = msg.Detail.ProcessBy.ToString(), IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note, IdPesan = campaign.Id, Pesan = campaignResult.Body == "" ? arrayFile.FirstOrDefault() : campaignResult.Body, dariCRM = msg.Source == "OutboxCRM" });
 
                     if (campaignResult.Body != "")
                     {
                         stepMsg = 14;
-                        RsApi<TL.Message> rslb = await sendMessageBase(telegramId, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == 9 ? true : false, msg.Data.Name);
+                        RsApi<TL.Message> rslb = await sendMessageBase(telegramId, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == 9, msg.Data.Name);
                         if (!rslb.IsError)
                         {
                             string txtMsgSrc = "inbox";
-                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, campaign.Id, rslb, txtMsgSrc, campaignResult.BodyType == 9 ? true : false);
+                            Program.RabbitAccountCRM(telegramId.ExtId, msg, Program.Account, campaign.Id, rslb, txtMsgSrc, campaignResult.BodyType == 9);
                             Serilog.Log.Information(string.Concat("Send message to: ", msg.ToName ?? msg.ToId, " - ", campaignResult.Body));
                         }
 
@@ -644,7 +604,7 @@ namespace ObveTra
 
                     if (attchFile.Count() > 0 && campaignResult.Body == "")
                     {
-                        Program.ListPsnRbt.Add(new ListRabbit { IdTo = msg.ToId, IdFrom = msg.Detail.ProcessBy.ToString(), IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note, IdPesan = campaign.Id, Pesan = arrayFile.FirstOrDefault(), dariCRM = msg.Source == "OutboxCRM" ? true : false });
+                        Program.ListPsnRbt.Add(new ListRabbit { IdTo = msg.ToId, IdFrom = msg.Detail.ProcessBy.ToString(), IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note, IdPesan = campaign.Id, Pesan = arrayFile.FirstOrDefault(), dariCRM = msg.Source == "OutboxCRM" });
 
                         stepMsg = 17;
                         foreach (var file in attchFile)
@@ -718,7 +678,6 @@ namespace ObveTra
                                     }
                                     break;
                             }
-                            mediaType = null;
                             sendOptions.caption = file.Caption;
 
                             stepMsg = 20;
@@ -738,17 +697,7 @@ namespace ObveTra
                         arrayFile.Remove(arrayFile.FirstOrDefault());
 
                     }
-
-                    sendOptions = null;
                 }
-                rslst = null;
-                kont = null;
-                bodyText = null;
-                kontak = null;
-                attchFile = null;
-                fileCaption = null;
-                arrayFile = null;
-                telegramId = null;
             }
             catch (Exception e)
             {
