@@ -74,13 +74,13 @@ namespace ObveTra
 
                  var users = await client.Users_GetUsers(new InputUser(To.Id, To.AccessHash));
                  TL.InputPeerUser receiver = null;
-                 long readHashUser = 0;
+                 long accessHash = 0;
                  foreach (var user in users)
                  {
                      if (user is TL.User foundUser)
                      {
                          receiver = new InputPeerUser(foundUser.id, foundUser.access_hash);
-                         readHashUser = receiver.access_hash;
+                         accessHash = receiver.access_hash;
                          break;
                      }
                  }
@@ -88,10 +88,10 @@ namespace ObveTra
                  var inputFile = await client.UploadFileAsync(path);
                  Console.WriteLine($"Uploaded as '{inputFile.Name}'");
 
-                var messageMedia0 = await client.Messages_SendMedia(new InputPeerUser(To.Id, readHashUser), new InputMediaUploadedPhoto { file = inputFile }, OriName ?? "", WTelegram.Helpers.RandomLong());
+                var updates = await client.Messages_SendMedia(new InputPeerUser(To.Id, accessHash), new InputMediaUploadedPhoto { file = inputFile }, OriName ?? "", WTelegram.Helpers.RandomLong());
 
-                RsApi<TL.Message> joApi = null;
-                switch (messageMedia0)
+                RsApi<TL.Message> sentMessage = null;
+                switch (updates)
                 {
                     case UpdateShortChatMessage ushrt:
                         foreach (var msg in (await client.Messages_GetAllDialogs()).messages)
@@ -99,7 +99,7 @@ namespace ObveTra
                             Console.WriteLine($"{msg.ID}: {msg.Peer.ID},{To.Id},{msg.Date},{msg}");
                             if (msg.Peer.ID == To.Id && msg.ID == ushrt.id)
                             {
-                                joApi = RsApi<Message>.Data(msg as TL.Message);
+                                sentMessage = RsApi<Message>.Data(msg as TL.Message);
                                 break;
                             }
                         }
@@ -110,7 +110,7 @@ namespace ObveTra
                             Console.WriteLine($"{msg.ID}: {msg.Peer.ID},{To.Id},{msg.Date},{msg}");
                             if (msg.Peer.ID == To.Id && msg.ID == ushm.id)
                             {
-                                joApi = RsApi<Message>.Data(msg as TL.Message);
+                                sentMessage = RsApi<Message>.Data(msg as TL.Message);
                                 break;
                             }
                         }
@@ -118,10 +118,10 @@ namespace ObveTra
                     case Updates ups:
                         Console.WriteLine($"  {ups.updates.Length} updates  ");
                         foreach (var up in ups.updates)
-                            if (up is UpdateNewMessage unm) joApi = RsApi<Message>.Data(unm.message as TL.Message);
+                            if (up is UpdateNewMessage unm) sentMessage = RsApi<Message>.Data(unm.message as TL.Message);
                         break;
                 }
-                return await websocketReply(SenderAccountId, joApi.ReData.id, CampaignId);
+                return await websocketReply(SenderAccountId, sentMessage.ReData.id, CampaignId);
 
             }catch(Exception e)
             {
