@@ -21,7 +21,7 @@ namespace ObveTra
                 step = 1;
                 if (options == null) options = new MessageSendOptions(Cfg);
                 step = 2;
-                var options2 = new MessageSendOptions(null)
+                var sendOptions = new MessageSendOptions(null)
                 {
                     linkPreview = options.linkPreview,
                     sendAudioAsVoice = options.sendAudioAsVoice,
@@ -43,7 +43,7 @@ namespace ObveTra
 
                 if (content is MessageMedia || content is MessageMediaShared)
                 {
-                    rs = await SendMessageMedia(To, content, OriName, options2, 0, 0, Account.Id, IdAlias);
+                    rs = await SendMessageMedia(To, content, OriName, sendOptions, 0, 0, Account.Id, IdAlias);
                 }
                 else if (isLocation)
                 {
