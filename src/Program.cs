@@ -105,7 +105,7 @@ public partial class Program
             if (!(Cfg.TipeConnect == "Remote" || Program.Cfg.TurlRemote == Program.Cfg.TurlObsalin))
             {
                 if(clientAgent.IsRunning)
-                    clientAgent.Stop(WebSocketCloseStatus.EndpointUnavailable, "ByeBye"); ;
+                    clientAgent.Stop(WebSocketCloseStatus.EndpointUnavailable, "ByeBye");
             }
         });
         clientAgent.DisconnectionHappened.Subscribe(info => {
@@ -392,7 +392,7 @@ public partial class Program
                     },
                     IdAlias = to
                 };
-                await Program.SendMessageFile(x.ToId, x.media, x.OriName, x.options, x.IdAlias); ;
+                await Program.SendMessageFile(x.ToId, x.media, x.OriName, x.options, x.IdAlias);
             }
             else if (tipe.ToLower() == "location")
             {
@@ -425,7 +425,7 @@ public partial class Program
                     IdAlias = to,
                     SenderAccountId = Convert.ToInt64(accountId)
                 };
-                await Program.SendText(x.To, x.msg, x.CampaignId, x.CampaignResultId, x.SenderAccountId, x.IdAlias); ;
+                await Program.SendText(x.To, x.msg, x.CampaignId, x.CampaignResultId, x.SenderAccountId, x.IdAlias);
                 
             }
         }
@@ -446,8 +446,8 @@ public partial class Program
         }
         else
         {
-            Users.TryGetValue(Convert.ToInt64(To.PeerId), out var user);
-            Chats.TryGetValue(Convert.ToInt64(To.PeerId), out var chat);
+            Users.TryGetValue(To.PeerId, out var user);
+            Chats.TryGetValue(To.PeerId, out var chat);
             contact_object = user != null ? new Debugger { FirstName = user.first_name, LastName = user.last_name, Phone = user.phone, Username = user.username } :
                             chat != null ? new Debugger { ConferenceName = chat.Title } : default;
         }
@@ -847,8 +847,8 @@ public partial class Program
             }
             else
             {
-                Users.TryGetValue(Convert.ToInt64(To.PeerId), out var user);
-                Chats.TryGetValue(Convert.ToInt64(To.PeerId), out var chat);
+                Users.TryGetValue(To.PeerId, out var user);
+                Chats.TryGetValue(To.PeerId, out var chat);
                 contact_object = user != null ? new Debugger { FirstName = user.first_name, LastName = user.last_name, Phone = user.phone, Username = user.username } :
                                 chat != null ? new Debugger { ConferenceName = chat.Title } : default;
                 if (tx.Message == null)
@@ -1144,7 +1144,7 @@ public partial class Program
 
                 using (var fileStream = File.Create($"{RootBrowserFolder}/{filename}"))
                 {
-                   var doc = await _client.DownloadFileAsync((MessageMediaDocument)msg.media, fileStream);
+                   await _client.DownloadFileAsync((MessageMediaDocument)msg.media, fileStream);
                 }
                 if (msg.message == "")
                 {
@@ -1163,7 +1163,7 @@ public partial class Program
             }
         }
 
-        return await Task.FromResult(what);
+        return what;
     }
 
     public static async Task ProcessMessage(RabbitMsg msg)
