@@ -965,7 +965,7 @@ public partial class Program
 
         var dialogs = await _client.Messages_GetAllDialogs();
         int i = 0;
-        List<NbChat> result1 = dialogs.dialogs.Select(x => new NbChat
+        List<NbChat> chats = dialogs.dialogs.Select(x => new NbChat
         {
             Id = i++,
             IdPeer = x.Peer.ID.ToString(),
@@ -979,9 +979,9 @@ public partial class Program
         .OrderByDescending(x => x.LastMessDate)
         .ToList();
 
-        if (result1.Count > 0)
+        if (chats.Count > 0)
         {
-            foreach (var contact in result1)
+            foreach (var contact in chats)
             {
 
                 ObsalinChat nc = new ObsalinChat();
@@ -1003,12 +1003,12 @@ public partial class Program
             }
 
             frmCaller ??= Application.OpenForms["Form1"];
-            ((Form1)frmCaller).SmallLabel("LoadContact: " + result1.Count);
+            ((Form1)frmCaller).SmallLabel("LoadContact: " + chats.Count);
 
         }
-        LstChats = result1;
+        LstChats = chats;
 
-        return result1;
+        return chats;
     }
 
     public static async Task GetAllDialog()
@@ -1019,9 +1019,9 @@ public partial class Program
     public static string GetLocalFile(string Url, string OriName)
     {
         var Base = HelperShared.URLROOT;
-        var tmpArr = Url.Split(Base);
-        var tmpArr2 = tmpArr[1].Split("/");
-        var nameFile = tmpArr2[tmpArr2.Length - 1];
+        var parts = Url.Split(Base);
+        var segments = parts[1].Split("/");
+        var nameFile = segments[segments.Length - 1];
 
         var file = Path.Combine(RootBrowserFolder, nameFile);
         if (File.Exists(file)) return file;
