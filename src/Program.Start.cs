@@ -20,7 +20,6 @@ namespace ObveTra
             {
                 Log.Logger = ChatManagerShared.ChatM.GetSerilogsAgent("Telegram", Account.Name);
                 step = 1;
-                var LoggerFactory = new Serilog.Extensions.Logging.SerilogLoggerFactory(Log.Logger);
                 WTelegram.Helpers.Log = (l, s) => { Debug.WriteLine(s); };
 
                 var ses = ($"{ChatManagerShared.ChatM.PathSessions}Chat{Program.Account.Code}-{Program.Account.Id}.json");
